@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="Tester.asmx.cs" Class="Service.Tester" %>
