@@ -32,7 +32,7 @@ namespace Service.Tests
 
         public static string Get()
         {
-            return client.GetStringAsync("Tester.aspx").Result;
+            return client.GetStringAsync("Tester.aspx").GetAwaiter().GetResult();
         }
 
         public static JsonNode Post(string method, string parameters = "")
