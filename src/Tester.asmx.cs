@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -163,22 +164,27 @@ namespace Service
                 return;
             }
 
-            if (!runScenarioInternal(parameters, token, info, parameters.Scenario) && parameters.Configuration.ContainsKey("retryOnException") && Convert.ToBoolean(parameters.Configuration.GetValue("retryOnException")))
+            Exception error;
+            if (!runScenarioInternal(parameters, token, info, parameters.Scenario, out error) && parameters.Configuration.ContainsKey("retryOnException") && Convert.ToBoolean(parameters.Configuration.GetValue("retryOnException")))
             {
                 var times = parameters.Configuration.ContainsKey("retryOnExceptionTimes") ? Convert.ToInt32(parameters.Configuration.GetValue("retryOnExceptionTimes")) : 1;
                 for (var i = 0; i < times; i++)
                 {
                     log.InfoFormat("{0}: Retrying scenario {1}", Globals.ServerName, parameters.Scenario);
-                    var r = runScenarioInternal(parameters, token, info, parameters.Scenario);
+                    var r = runScenarioInternal(parameters, token, info, parameters.Scenario, out error);
                     if (r)
                         return;
                 }
             }
+
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
         }
 
-        private static bool runScenarioInternal(ExecutionParametersWrapper parameters, CancellationToken token, StatusInfo info, string scenarioName)
+        private static bool runScenarioInternal(ExecutionParametersWrapper parameters, CancellationToken token, StatusInfo info, string scenarioName, out Exception error)
         {
             IRunnable runnable = null;
+            error = null;
             try
             {
                 try
@@ -203,6 +209,7 @@ namespace Service
                         catch (Exception e)
                         {
                             log.Error(string.Format("{0}: {1} Exception running {2}", Globals.ServerName, Globals.ServerIp, parameters.Scenario), e);
+                            error = e;
                             return false;
                         }
                     }
@@ -317,6 +324,7 @@ namespace Service
     public class StatusInfo
     {
         public StatusInfo()
+            : this((string)null)
         {
         }
 
