@@ -171,8 +171,7 @@ namespace Service
                 for (var i = 0; i < times; i++)
                 {
                     log.InfoFormat("{0}: Retrying scenario {1}", Globals.ServerName, parameters.Scenario);
-                    var r = runScenarioInternal(parameters, token, info, parameters.Scenario, out error);
-                    if (r)
+                    if (runScenarioInternal(parameters, token, info, parameters.Scenario, out error))
                         return;
                 }
             }
